@@ -101,7 +101,7 @@ namespace peltetro.com
             {
                 file_str = url.Substring(url.IndexOf("baidu/") + 6);
                 shareid = file_str.Substring(0, file_str.IndexOf("_"));
-                uk = file_str.Substring(file_str.IndexOf("_")+1);
+                uk = file_str.Substring(file_str.IndexOf("_")+1, file_str.IndexOf(".") - file_str.IndexOf("_") - 1);
                 rs = "http://pan.baidu.com/share/link?shareid=" + shareid + "&uk=" + uk;
                 string html = GetHtmlSourceTextByUrl(rs).Trim();
 
