@@ -2,12 +2,16 @@ using System;
 using System.Net;
 using System.IO;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Web;
 
 namespace peltetro.com
 {
     public class Common
     {
+        // extensions that the site's server runs rather than serves
+        static readonly string[] ServerExtensions = { ".asp", ".aspx", ".asa", ".asax", ".ascx", ".ashx", ".asmx", ".axd", ".cer", ".cdx", ".config", ".cshtml", ".vbhtml", ".svc", ".rem", ".soap", ".xamlx", ".shtml", ".shtm", ".stm", ".php" };
+
         public static string Baidu_Tq(string url,string wjlx,Config cg)
         {
             string rs = "";
@@ -70,7 +74,7 @@ namespace peltetro.com
             {
                 string str = url.Substring(url.IndexOf("shareid=") + 8);
                 string shareid = str.Substring(0,str.IndexOf("&"));
-                string uk = str.Substring(str.IndexOf("uk=") + 3);
+                string uk = url.Substring(url.IndexOf("uk=") + 3).Split('&')[0];
                 rs = "/baidu/" + shareid + "_" + uk + wjlx; 
             }
             catch (Exception ex)
@@ -120,7 +124,7 @@ namespace peltetro.com
                 HttpWebResponse Myrp = Myrq.GetResponse() as HttpWebResponse;
                 if (Myrp.ContentLength / 1024 <= cg.Max)
                 {
-                    file_name = getFileName(kzm);
+                    file_name = getFileName(Regex.IsMatch(kzm, "^(\\.\\w+)+$") && Array.IndexOf(ServerExtensions, Path.GetExtension(kzm).ToLower()) < 0 ? kzm : ".peltetro");
                     Stream Mys = Myrp.GetResponseStream();
                     byte[] btArray = new byte[32768];
                     int contentSize = 0;
@@ -134,16 +138,19 @@ namespace peltetro.com
                     {
                         Directory.CreateDirectory(file_path);
                     }
-                    FileStream fs = File.Create(file_path + file_name);
-                    int iRead;
-                    do
+                    using (Mys)
+                    using (FileStream fs = new FileStream(file_path + file_name, FileMode.CreateNew))
                     {
-                        iRead = Mys.Read(btArray, 0, btArray.Length);
-                        fs.Write(btArray, 0, iRead);
-                        contentSize += iRead;
-                    } while (iRead > 0);
-                    fs.Flush();
-                    fs.Close();
+                        int iRead;
+                        do
+                        {
+                            iRead = Mys.Read(btArray, 0, btArray.Length);
+                            fs.Write(btArray, 0, iRead);
+                            contentSize += iRead;
+                        } while (iRead > 0);
+                        fs.Flush();
+                        fs.Close();
+                    }
                 }
                 else
                 {
@@ -163,10 +170,12 @@ namespace peltetro.com
             string strO = "utf-8";
             WebRequest webrequest = WebRequest.Create(url);
             webrequest.Timeout = 30000;
-            WebResponse webresponse = webrequest.GetResponse();
-            Stream strm = webresponse.GetResponseStream();
-            StreamReader sr1 = new StreamReader(strm, Encoding.GetEncoding(strO));
-            return sr1.ReadToEnd();
+            using (WebResponse webresponse = webrequest.GetResponse())
+            {
+                Stream strm = webresponse.GetResponseStream();
+                StreamReader sr1 = new StreamReader(strm, Encoding.GetEncoding(strO));
+                return sr1.ReadToEnd();
+            }
         }
 
 

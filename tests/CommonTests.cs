@@ -25,8 +25,6 @@ namespace peltetro.com
             free.Stop();
             Pan.Start(App + "/shares", port);
             WebRequest.DefaultWebProxy = new WebProxy("http://127.0.0.1:" + port);
-            // GetHtmlSourceTextByUrl leaves its responses open; ASP.NET raises this limit for a site as well
-            ServicePointManager.DefaultConnectionLimit = 100;
             AppDomain.CurrentDomain.SetData(".appPath", App);
             AppDomain.CurrentDomain.SetData(".appVPath", "/");
         }
@@ -71,7 +69,11 @@ namespace peltetro.com
         [Fact]
         public void PanFiledownResolvesShortLinks()
         {
-            Assert.Equal("http://sd.vdisk.cn/789.zip", Common.Pan_filedown("/vdisk/789.zip"));
+            // a site resolves link after link: each page fetch must give its connection back
+            for (int i = 0; i < 3; i++)
+            {
+                Assert.Equal("http://sd.vdisk.cn/789.zip", Common.Pan_filedown("/vdisk/789.zip"));
+            }
             Assert.Equal("http://d.pcs.baidu.com/file?shareid=123&uk=456", Common.Pan_filedown("/baidu/123_456.rar"));
         }
 
@@ -82,6 +84,7 @@ namespace peltetro.com
             DateTime now = DateTime.Now;
             AssertSaved(App + "/file/" + now.Year + "/" + now.Month + "/" + now.Day + "/" + name);
             Assert.Equal("对不起,您提取的文件过大,网盘不支持", Common.File_down("http://sd.vdisk.cn/789.zip", ".zip", new Config { Max = 1 }));
+            Assert.EndsWith(".peltetro", Common.File_down("http://sd.vdisk.cn/789.zip", ".aspx", new Config()));
         }
     }
 }
