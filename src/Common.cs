@@ -120,7 +120,7 @@ namespace peltetro.com
             string file_name = "";
             try
             {
-                HttpWebRequest Myrq = Myrq = WebRequest.Create(url) as HttpWebRequest;
+                HttpWebRequest Myrq = WebRequest.Create(url) as HttpWebRequest;
                 HttpWebResponse Myrp = Myrq.GetResponse() as HttpWebResponse;
                 if (Myrp.ContentLength / 1024 <= cg.Max)
                 {
