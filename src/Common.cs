@@ -167,13 +167,12 @@ namespace peltetro.com
         }
         public static string GetHtmlSourceTextByUrl(string url)
         {
-            string strO = "utf-8";
             WebRequest webrequest = WebRequest.Create(url);
             webrequest.Timeout = 30000;
             using (WebResponse webresponse = webrequest.GetResponse())
             {
                 Stream strm = webresponse.GetResponseStream();
-                StreamReader sr1 = new StreamReader(strm, Encoding.GetEncoding(strO));
+                StreamReader sr1 = new StreamReader(strm, Encoding.UTF8);
                 return sr1.ReadToEnd();
             }
         }
