@@ -178,9 +178,9 @@ namespace peltetro.com
         }
 
 
-        public static string getFileName(string extImageName)
+        public static string getFileName(string kzm)
         {
-            return DateTime.Now.ToString("yyyyMMddHHmmssff") + new Random().Next(1, 999).ToString() + extImageName;
+            return DateTime.Now.ToString("yyyyMMddHHmmssff") + new Random().Next(1, 999).ToString() + kzm;
         }
 
         public static string getFileDate()
